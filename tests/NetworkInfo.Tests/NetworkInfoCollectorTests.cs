@@ -1,6 +1,9 @@
 using System.IO;
 using System.Linq;
+using System;
+using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Xml.Linq;
 using Xunit;
 
@@ -8,10 +11,10 @@ namespace tallaLix.Tests
 {
     public class NetworkInfoCollectorTests
     {
-        private static XElement Run(int expected)
+        private static XElement Run()
         {
             string path = Path.GetTempFileName();
-            Assert.Equal(expected, NetworkInfoCollector.Execute(path));
+            Assert.Equal(0, NetworkInfoCollector.Execute(path));
             XElement root = XDocument.Load(path).Root;
             File.Delete(path);
             return root.Elements("Section").Single(s => (string)s.Attribute("name") == "NETWORK");
@@ -36,7 +39,7 @@ namespace tallaLix.Tests
         [Fact]
         public void WmiTablesShowThisMachine()
         {
-            XElement section = Run(1);
+            XElement section = Run();
             string[] indexes = NetworkInterface.GetAllNetworkInterfaces()
                 .Select(ni => ni.GetIPProperties().GetIPv4Properties().Index.ToString()).ToArray();
             Assert.Equal(indexes, Rows(section, "Network Adapters").Select(r => (string)r.Attribute("key")));
@@ -55,9 +58,46 @@ namespace tallaLix.Tests
         }
 
         [Fact]
+        public void NetstatShowsThisMachinesSockets()
+        {
+            // the services file that the collector reads: off Windows, a file of that name in the working directory
+            string services = Environment.SystemDirectory + "\\drivers\\etc\\services";
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            using TcpClient client = new TcpClient("127.0.0.1", port);
+            using TcpClient accepted = listener.AcceptTcpClient();
+            using UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            if (!OperatingSystem.IsWindows())
+                File.WriteAllText(services, "# test\nnitest\t" + port + "/tcp\n");
+            try
+            {
+                XElement[] rows = Rows(Run(), "NETSTAT");
+                XElement[] tcp = rows.Where(r => (string)r.Attribute("key") == port + "/TCP").ToArray();
+                XElement listening = tcp.Single(r => Value(r, "State") == "LISTENING");
+                Assert.Equal("127.0.0.1", Value(listening, "Local Address"));
+                if (!OperatingSystem.IsWindows())
+                    Assert.Equal("nitest", Value(listening, "Local Service"));
+                int clientPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
+                Assert.Equal(clientPort.ToString(), Value(tcp.Single(r => Value(r, "State") == "ESTABLISHED"), "Remote Port"));
+
+                int udpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+                XElement u = rows.Single(r => (string)r.Attribute("key") == udpPort + "/UDP");
+                Assert.Equal("127.0.0.1", Value(u, "Local Address"));
+                Assert.Equal("*", Value(u, "Remote Address"));
+            }
+            finally
+            {
+                listener.Stop();
+                if (!OperatingSystem.IsWindows())
+                    File.Delete(services);
+            }
+        }
+
+        [Fact]
         public void WritesWellFormedNetworkSection()
         {
-            Run(1);
+            Run();
         }
 
         [Fact]
