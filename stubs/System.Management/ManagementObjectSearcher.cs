@@ -16,6 +16,7 @@ namespace System.Management
     public class ManagementObjectSearcher
     {
         private readonly String className;
+        private String[] resolv;
 
         // takes the class named after "from" in a WQL select
         public ManagementObjectSearcher(String query)
@@ -32,6 +33,7 @@ namespace System.Management
                 "Win32_NetworkAdapterConfiguration" => Configuration,
                 _ => throw new ArgumentException("Invalid class " + className),
             };
+            resolv = File.Exists("/etc/resolv.conf") ? File.ReadAllLines("/etc/resolv.conf") : new String[0];
             ManagementObjectCollection result = new ManagementObjectCollection();
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
                 result.Add(new ManagementObject(properties(ni)));
@@ -53,13 +55,12 @@ namespace System.Management
             };
         }
 
-        private static Dictionary<String, Object> Configuration(NetworkInterface ni)
+        private Dictionary<String, Object> Configuration(NetworkInterface ni)
         {
             IPInterfaceProperties ip = ni.GetIPProperties();
             UnicastIPAddressInformation[] unicast = ip.UnicastAddresses
                 .OrderBy(a => a.Address.AddressFamily != AddressFamily.InterNetwork).ToArray();
             bool enabled = unicast.Length > 0;
-            String[] resolv = File.Exists("/etc/resolv.conf") ? File.ReadAllLines("/etc/resolv.conf") : new String[0];
             String[] dhcp = ip.DhcpServerAddresses.Select(a => a.ToString()).ToArray();
             return new Dictionary<String, Object>
             {
@@ -70,9 +71,9 @@ namespace System.Management
                 ["IPSubnet"] = enabled ? unicast.Select(a => a.Address.AddressFamily == AddressFamily.InterNetwork
                     ? a.IPv4Mask.ToString() : a.PrefixLength.ToString()).ToArray() : null,
                 ["DefaultIPGateway"] = ip.GatewayAddresses.Count > 0 ? ip.GatewayAddresses.Select(g => g.Address.ToString()).ToArray() : null,
-                ["DNSServerSearchOrder"] = enabled ? Resolv(resolv, "nameserver") : null,
-                ["DNSDomainSuffixSearchOrder"] = enabled ? Resolv(resolv, "search") : null,
-                ["DNSDomain"] = Resolv(resolv, "domain").FirstOrDefault(),
+                ["DNSServerSearchOrder"] = enabled ? Resolv("nameserver") : null,
+                ["DNSDomainSuffixSearchOrder"] = enabled ? Resolv("search") : null,
+                ["DNSDomain"] = Resolv("domain").FirstOrDefault(),
                 ["DNSHostName"] = Dns.GetHostName(),
                 ["DHCPEnabled"] = dhcp.Length > 0,
                 ["DHCPServer"] = dhcp.FirstOrDefault(),
@@ -92,10 +93,10 @@ namespace System.Management
             return ni.GetIPProperties().GetIPv4Properties().Index;
         }
 
-        // the words after the keyword on each of its lines, in order
-        private static String[] Resolv(String[] lines, String keyword)
+        // the words after the keyword on each of its lines in /etc/resolv.conf, in order
+        private String[] Resolv(String keyword)
         {
-            return lines.Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+            return resolv.Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
                 .Where(w => w.Length > 1 && w[0] == keyword).SelectMany(w => w.Skip(1)).ToArray();
         }
     }

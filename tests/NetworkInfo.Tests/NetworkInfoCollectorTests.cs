@@ -1,6 +1,6 @@
+using System;
 using System.IO;
 using System.Linq;
-using System;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -95,9 +95,10 @@ namespace tallaLix.Tests
         }
 
         [Fact]
-        public void WritesWellFormedNetworkSection()
+        public void WritesTheSixTablesInTheNetworkSection()
         {
-            Run();
+            Assert.Equal(new[] { "Network Adapters", "Network Adapter Configuration", "IP Addresses", "DNS Servers", "DNS Domain Search Order", "NETSTAT" },
+                Run().Elements("Table").Select(t => (string)t.Attribute("name")));
         }
 
         [Fact]
