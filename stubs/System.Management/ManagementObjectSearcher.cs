@@ -45,7 +45,7 @@ namespace System.Management
             byte[] mac = ni.GetPhysicalAddress().GetAddressBytes();
             return new Dictionary<String, Object>
             {
-                ["DeviceID"] = Index(ni).ToString(),
+                ["DeviceID"] = Index(ni.GetIPProperties()).ToString(),
                 ["Name"] = ni.Name,
                 ["AdapterType"] = ni.NetworkInterfaceType.ToString(),
                 ["Description"] = ni.Description,
@@ -64,7 +64,7 @@ namespace System.Management
             String[] dhcp = ip.DhcpServerAddresses.Select(a => a.ToString()).ToArray();
             return new Dictionary<String, Object>
             {
-                ["Index"] = (uint)Index(ni),
+                ["Index"] = (uint)Index(ip),
                 ["Description"] = ni.Description,
                 ["IPEnabled"] = enabled,
                 ["IPAddress"] = enabled ? unicast.Select(a => a.Address.ToString()).ToArray() : null,
@@ -88,9 +88,9 @@ namespace System.Management
         }
 
         // the interface's index as the OS numbers it
-        private static int Index(NetworkInterface ni)
+        private static int Index(IPInterfaceProperties ip)
         {
-            return ni.GetIPProperties().GetIPv4Properties().Index;
+            return ip.GetIPv4Properties().Index;
         }
 
         // the words after the keyword on each of its lines in /etc/resolv.conf, in order
