@@ -79,32 +79,32 @@ namespace tallaLix
             {
                 String buf;
                 Object t = mo.Properties["DeviceID"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.CreateRow(buf);
                 helper.InsertSTR("Adapter Index", buf);
 
                 t = mo.Properties["Name"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.InsertSTR("Product Name", buf);
 
                 t = mo.Properties["AdapterType"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.InsertSTR("Adapter Type", buf);
 
                 t = mo.Properties["Description"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.InsertSTR("Description", buf);
 
                 t = mo.Properties["MACAddress"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.InsertSTR("MAC Address", buf);
 
                 t = mo.Properties["Manufacturer"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.InsertSTR("Manufacturer", buf);
 
                 t = mo.Properties["ServiceName"].Value;
-                buf = (t == null) ? "" : (String)t.ToString();
+                buf = (t == null) ? "" : t.ToString();
                 helper.InsertSTR("Service Name", buf);
 
                 helper.CloseRow();
