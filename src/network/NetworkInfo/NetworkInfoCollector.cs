@@ -12,7 +12,7 @@ namespace tallaLix
 {
     class NetworkInfoCollector
     {
-        // for value of funcion: errorcode
+        // for value of function: errorcode
         private const int NO_ERROR = 0;
         private const int ERROR_INSUFFICIENT_BUFFER = 122;
 
@@ -57,14 +57,14 @@ namespace tallaLix
         [DllImport("iphlpapi.dll", SetLastError = true)]
         private static extern int GetTcpTable(byte[] pTcpTable, out int pdwSize, bool bOrder);
         [DllImport("iphlpapi.dll", SetLastError = true)]
-        public static extern int GetUdpTable(byte[] UcpTable, out int pdwSize, bool bOrder);
+        public static extern int GetUdpTable(byte[] pUdpTable, out int pdwSize, bool bOrder);
 
         //for service
         private struct svcinfo
         {
             public string servicename;
             public string port;
-            public string protocal;
+            public string protocol;
         }
         private static XmlHelper helper;
         private static ArrayList ServiceTable;
@@ -256,9 +256,9 @@ namespace tallaLix
                     {
                     }
                     t = mo.Properties["DNSServerSearchOrder"].Value;
-                    String[] serversrarr = t as String[];
+                    String[] servers = t as String[];
                     int i = 0;
-                    foreach (String s in serversrarr)
+                    foreach (String s in servers)
                     {
                         helper.CreateRow(index.ToString() + "-" + i.ToString());
                         helper.InsertDEC("Adapter Index", index);
@@ -295,9 +295,9 @@ namespace tallaLix
                     {
                     }
                     t = mo.Properties["DNSDomainSuffixSearchOrder"].Value;                
-                    String[] serviceOrderarr = t as String[];
+                    String[] domains = t as String[];
                     int i = 0;
-                    foreach (String s in serviceOrderarr)
+                    foreach (String s in domains)
                     {
                         helper.CreateRow(index.ToString() + "-" + i.ToString());
                         helper.InsertDEC("Adapter Index", index);
@@ -328,15 +328,15 @@ namespace tallaLix
 
                     try
                     {
-                        String[] ss1 = Regex.Split(buf, "(\\s+)");
-                        String servicename = ss1[0];
-                        String[] ss2 = Regex.Split(ss1[2], "(/)");
-                        String port = ss2[0];
-                        String protocalname = ss2[2];
+                        String[] fields = Regex.Split(buf, "(\\s+)");
+                        String servicename = fields[0];
+                        String[] portfields = Regex.Split(fields[2], "(/)");
+                        String port = portfields[0];
+                        String protocolname = portfields[2];
                         svcinfo tmp = new svcinfo();
                         tmp.servicename = servicename;
                         tmp.port = port;
-                        tmp.protocal = protocalname;
+                        tmp.protocol = protocolname;
                         ServiceTable.Add(tmp);
                     }
                     catch
