@@ -482,14 +482,12 @@ namespace tallaLix
 
                 protocol = "TCP";
 
-                IPAddress tmpip = new IPAddress(tcptable.table[i].dwLocalAddr);
-                tlocaladdr = tmpip.ToString();
+                tlocaladdr = new IPAddress(tcptable.table[i].dwLocalAddr).ToString();
 
                 tlocalport = (int)tcptable.table[i].dwLocalPort;
                 tlocalservice = GetServByPort(tcptable.table[i].dwLocalPort);
 
-                tmpip = new IPAddress(tcptable.table[i].dwRemoteAddr);
-                tremoteaddr = tmpip.ToString();
+                tremoteaddr = new IPAddress(tcptable.table[i].dwRemoteAddr).ToString();
 
                 if(tcptable.table[i].dwRemoteAddr == 0)
                     tremoteport = 0;
@@ -515,8 +513,7 @@ namespace tallaLix
             {
                 protocol = "UDP";
 
-                IPAddress tmpip = new IPAddress(udptable.table[i].dwLocalAddr);
-                tlocaladdr = tmpip.ToString();
+                tlocaladdr = new IPAddress(udptable.table[i].dwLocalAddr).ToString();
 
                 tlocalport = (int)udptable.table[i].dwLocalPort;
                 tlocalservice = GetServByPort(udptable.table[i].dwLocalPort);
